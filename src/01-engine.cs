@@ -359,6 +359,29 @@ namespace TruckAssistant
     }
 
 
+    // winmm waveIn, with the structures laid out as the driver reads them.
+    internal static class Native {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct Caps {
+            public ushort Manufacturer, Product; public uint Driver;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Name;
+            public uint Formats; public ushort Channels, Reserved;
+        }
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Format { public ushort Tag, Channels; public uint Rate, ByteRate; public ushort Align, Bits, Extra; }
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Header { public IntPtr Data; public uint Length, Recorded; public IntPtr User; public uint Flags, Loops; public IntPtr Next, Reserved; }
+        [DllImport("winmm.dll")] public static extern uint waveInGetNumDevs();
+        [DllImport("winmm.dll", CharSet = CharSet.Unicode)] public static extern uint waveInGetDevCapsW(UIntPtr id, out Caps caps, uint size);
+        [DllImport("winmm.dll")] public static extern uint waveInOpen(out IntPtr handle, uint id, ref Format format, IntPtr callback, IntPtr instance, uint flags);
+        [DllImport("winmm.dll")] public static extern uint waveInPrepareHeader(IntPtr handle, IntPtr header, uint size);
+        [DllImport("winmm.dll")] public static extern uint waveInAddBuffer(IntPtr handle, IntPtr header, uint size);
+        [DllImport("winmm.dll")] public static extern uint waveInUnprepareHeader(IntPtr handle, IntPtr header, uint size);
+        [DllImport("winmm.dll")] public static extern uint waveInStart(IntPtr handle);
+        [DllImport("winmm.dll")] public static extern uint waveInReset(IntPtr handle);
+        [DllImport("winmm.dll")] public static extern uint waveInClose(IntPtr handle);
+    }
+
     internal sealed class InputDevice {
         /// <summary>
         /// Id of the default entry; Enumerate numbers waveIn devices upward from 0, so listed

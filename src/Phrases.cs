@@ -12,6 +12,9 @@ using System.Text;
 
 namespace TruckAssistant {
 
+    // What a spoken command asks for; None when nothing matched.
+    internal enum Intent { None, Hello, Report, Eta, Chat, ShowHud, HideHud, Speed, Range, Remaining, Quieter, Louder, Mute, Restore, Repeat }
+
     // Spoken command table, with and without the call name.
     internal sealed class Phrases {
         /// <summary>
