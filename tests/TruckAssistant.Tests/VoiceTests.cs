@@ -22,6 +22,15 @@ namespace TruckAssistant.Tests {
             Assert.Equal(Intent.None, phrases.Match("Bob, coupe le son"));
             Assert.Equal(Intent.None, phrases.Match(""));
         }
+
+        // A doubtful result may still ask about the trip, but never change the sound or the view.
+        [Fact] public void DoubtfulResultsOnlyAnswerTripQuestions() {
+            var phrases = new Phrases("Max");
+            Assert.Equal(Intent.None, Microphone.Classify(phrases, "Max, coupe le son", true, false));
+            Assert.Equal(Intent.Report, Microphone.Classify(phrases, "Max, bilan", true, false));
+            Assert.Equal(Intent.None, Microphone.Classify(phrases, "bilan", true, true));
+            Assert.Equal(Intent.Report, Microphone.Classify(phrases, "bilan", false, true));
+        }
     }
 
     public class MicrophoneTests {
