@@ -39,7 +39,7 @@ namespace TruckAssistant.Stubs {
             File.WriteAllText(Path.Combine(folder, "version.json"), new JavaScriptSerializer().Serialize(fields), new UTF8Encoding(false));
             return manifest;
         }
-        /// <summary>Serves folder on 127.0.0.1:port until the listener is stopped.</summary>
+        /// <summary>Serves folder on 127.0.0.1:port (0 picks a free one) until the listener is stopped.</summary>
         public static TcpListener Serve(string folder, int port) {
             var certificate = new X509Certificate2(Path.Combine(Here, "localhost.pfx"), "essai");
             var listener = new TcpListener(IPAddress.Loopback, port); listener.Start();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
@@ -66,7 +67,7 @@ namespace TruckAssistant.Tests {
                 foreach (var name in new[] { "build/bin/whisper-cli.exe", "build/bin/ggml.dll", "LICENSE", "build/bin/main.exe" }) using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(name);
             string exe = Path.Combine(dir, "parole", "whisper-cli.exe");
             LocalPack.Extract(archive, exe);
-            Assert.Equal(new[] { "LICENSE", "ggml.dll", "whisper-cli.exe" }, Array.ConvertAll(Directory.GetFiles(Path.GetDirectoryName(exe)), Path.GetFileName).OrderBy());
+            Assert.Equal(new[] { "LICENSE", "ggml.dll", "whisper-cli.exe" }, Directory.GetFiles(Path.GetDirectoryName(exe)).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal("Moteur Windows introuvable dans l’archive.", Assert.Throws<ApiFailure>(() => LocalPack.Extract(archive, Path.Combine(dir, "texte", "llama-server.exe"))).Message);
         }
 
@@ -92,6 +93,4 @@ namespace TruckAssistant.Tests {
             public void Report(string value) { lock (list) list.Add(value); }
         }
     }
-
-    static class Sorting { public static string[] OrderBy(this string[] values) { Array.Sort(values, StringComparer.Ordinal); return values; } }
 }

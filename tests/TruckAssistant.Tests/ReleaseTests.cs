@@ -10,9 +10,9 @@ namespace TruckAssistant.Tests {
     public class ReleaseTests {
         // Serves folder over HTTPS on a free loopback port; README's command trusts the certificate.
         internal static TcpListener Serve(string folder, out string url) {
-            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            url = "https://localhost:" + port + "/";
-            return ReleaseChannel.Serve(folder, port);
+            var listener = ReleaseChannel.Serve(folder, 0);
+            url = "https://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            return listener;
         }
 
         [Fact] public void CheckFindsTheSignedNewerVersion() {
