@@ -160,7 +160,7 @@ namespace TruckAssistant {
                 // An exited server falls through and is relaunched on a new port.
                 if (server!=null && !server.HasExited) return address;
                 serverWorkers=desired;
-                if (server!=null) server.Dispose();
+                if (server!=null) { server.Dispose(); server=null; }
                 // Binding port 0 lets the OS pick a free loopback port, which is released just
                 // before the server claims it.
                 TcpListener probe=new TcpListener(IPAddress.Loopback,0);
