@@ -78,10 +78,11 @@ namespace TruckAssistant {
                 try { using (var client = Client()) await LocalPack.Fetch(client, url + Player, expected, stage, 16000000, "Application", new Progress<string>(), timeout.Token); } finally { timeout.Dispose(); }
                 CheckBinary(stage, manifest, Current);
                 // The staged copy must exit with code 0 within 20000 ms when started with the test
-                // flag.
+                // flag; one still running then is killed so the staged file can be deleted.
                 Action test = delegate() {
                     var process = Process.Start(new ProcessStartInfo(stage, "--test-demarrage") { UseShellExecute = false, CreateNoWindow = true });
-                    try { if (!process.WaitForExit(20000) || process.ExitCode != 0) throw new ApiFailure("Test de démarrage échoué. Version actuelle conservée."); } finally { process.Dispose(); }
+                    try { if (!process.WaitForExit(20000) || process.ExitCode != 0) throw new ApiFailure("Test de démarrage échoué. Version actuelle conservée."); }
+                    finally { try { if (!process.HasExited) { process.Kill(); process.WaitForExit(); } } catch { } process.Dispose(); }
                 };
                 await Task.Run(test);
                 // Checks again after the test, so the file swapped in still matches the signed
