@@ -83,9 +83,11 @@ internal sealed partial class Dashboard {
   for (int i=0;i<voice.Available.Length;i++) if (voice.Available[i].DisplayName == prefs.Speaker) voice.Index=i;
   voice.Volume=prefs.Level;voice.Neural=prefs.Neural;voice.Rate=prefs.Rate;Level.Value=voice.Volume;
   saveTimer.Interval=TimeSpan.FromMilliseconds(350);saveTimer.Tick+=delegate{SaveSettings();};
-  // prefs.Previous keeps the last non-zero volume for Restore and the Mute button. Sliding from 60
+  // prefs.Previous keeps the last non-zero volume for Restore and the Mute button. A press on the
+  // slider records the volume it starts from, and the steps of a drag leave it, so sliding from 60
   // to 0 leaves Previous at 60.
-  Level.ValueChanged += delegate { int value=(int)Math.Round(Level.Value); if (voice.Volume==value) return; if (value>0) prefs.Previous=value; else if (voice.Volume>0) prefs.Previous=voice.Volume;
+  Level.PreviewMouseLeftButtonDown += delegate { if (voice.Volume>0) prefs.Previous=voice.Volume; };
+  Level.ValueChanged += delegate { int value=(int)Math.Round(Level.Value); if (voice.Volume==value) return; if (!Level.IsMouseCaptureWithin) { if (value>0) prefs.Previous=value; else if (voice.Volume>0) prefs.Previous=voice.Volume; }
    voice.Volume=value; if (value==0) voice.Stop(); SoundState(); Changed(); };
   mic = new Microphone(OnSpeech, ShowMic, speech);
   ShowInput();
