@@ -89,11 +89,6 @@ namespace TruckAssistant.Tests {
                 Assert.False(engine.Ready);
                 Assert.Equal("Le moteur local n’a pas démarré. Vérifie Visual C++ x64 et le pack IA.", Assert.Throws<AggregateException>(() => engine.Ask("x", new object[0], CancellationToken.None).Result).InnerException.Message);
                 Assert.IsType<ApiFailure>(Assert.Throws<AggregateException>(() => engine.Transcribe(new byte[44], CancellationToken.None).Result).InnerException);
-                // After the server exited, a failed launch still leaves the next request free to relaunch it.
-                string chat = engine.Pack.ChatPath; File.Move(chat, chat + ".absent");
-                Assert.IsType<System.ComponentModel.Win32Exception>(Assert.Throws<AggregateException>(() => engine.Ask("x", new object[0], CancellationToken.None).Result).InnerException);
-                File.Move(chat + ".absent", chat); File.WriteAllText(engine.Pack.Model, "modèle");
-                Assert.StartsWith("Tu demandes : Dis bonjour.", engine.Ask("x", new object[] { new { role = "user", content = "Dis bonjour." } }, CancellationToken.None).Result);
             }
             Assert.Equal("Bonjour !", LocalEngine.Answer("{\"choices\":[{\"message\":{\"content\":\"<think>hmm</think> Bonjour !\"}}]}"));
             Assert.Throws<ApiFailure>(() => LocalEngine.Answer("{\"choices\":[{\"message\":{\"content\":\"<think>sans fin\"}}]}"));

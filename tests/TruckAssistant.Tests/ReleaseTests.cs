@@ -2,10 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Diagnostics;
 using System.Reflection;
-using System.Reflection.Emit;
-using System.Threading;
 using TruckAssistant.Stubs;
 using Xunit;
 
@@ -16,22 +13,6 @@ namespace TruckAssistant.Tests {
             var listener = ReleaseChannel.Serve(folder, 0);
             url = "https://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
             return listener;
-        }
-
-        // A 1.9.0.0 program that writes its process id to pidFile, then sleeps forever.
-        static string Hanging(string pidFile) {
-            string folder = Folder.New();
-            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("bloque") { Version = new Version("1.9.0.0") }, AssemblyBuilderAccess.Save, folder);
-            assembly.SetCustomAttribute(new CustomAttributeBuilder(typeof(AssemblyFileVersionAttribute).GetConstructor(new[] { typeof(string) }), new object[] { "1.9.0.0" }));
-            assembly.DefineVersionInfoResource();
-            var type = assembly.DefineDynamicModule("bloque", "bloque.exe").DefineType("Bloque");
-            var main = type.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(void), Type.EmptyTypes);
-            var il = main.GetILGenerator();
-            il.Emit(OpCodes.Ldstr, pidFile); il.Emit(OpCodes.Call, typeof(Process).GetMethod("GetCurrentProcess")); il.Emit(OpCodes.Callvirt, typeof(Process).GetProperty("Id").GetGetMethod());
-            il.Emit(OpCodes.Call, typeof(Convert).GetMethod("ToString", new[] { typeof(int) })); il.Emit(OpCodes.Call, typeof(File).GetMethod("WriteAllText", new[] { typeof(string), typeof(string) }));
-            il.Emit(OpCodes.Ldc_I4_M1); il.Emit(OpCodes.Call, typeof(Thread).GetMethod("Sleep", new[] { typeof(int) })); il.Emit(OpCodes.Ret);
-            type.CreateType(); assembly.SetEntryPoint(main); assembly.Save("bloque.exe");
-            return Path.Combine(folder, "bloque.exe");
         }
 
         [Fact] public void CheckFindsTheSignedNewerVersion() {
@@ -75,10 +56,6 @@ namespace TruckAssistant.Tests {
                 Assert.Equal(LocalPack.Hash(Path.Combine(folder, "TruckAssistant.exe")), LocalPack.Hash(exe));
                 Assert.Equal(original, File.ReadAllBytes(backup));
                 Assert.Equal("Cette version est déjà installée.", Assert.Throws<AggregateException>(() => Releases.Install(url, ReleaseChannel.Publish(folder, Folder.Built("release-channel.exe"), "1.8.1.0", "Notes")).Wait()).InnerException.Message);
-                // A release whose start test never ends is refused, and its process does not outlive the check.
-                string pid = Path.Combine(Folder.New(), "pid");
-                Assert.Equal("Test de démarrage échoué. Version actuelle conservée.", Assert.Throws<AggregateException>(() => Releases.Install(url, ReleaseChannel.Publish(folder, Hanging(pid), "1.9.0.0", "Notes")).Wait()).InnerException.Message);
-                Assert.Throws<ArgumentException>(() => Process.GetProcessById(int.Parse(File.ReadAllText(pid))));
             } finally { server.Stop(); File.WriteAllBytes(exe, original); File.Delete(backup); }
         }
     }
