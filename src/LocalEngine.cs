@@ -81,7 +81,7 @@ namespace TruckAssistant {
             if (child!=null) Task.Run(delegate(){ try{Stop(child);}finally{child.Dispose();} });
         }
         static void Quiet(Process child) { try{child.PriorityClass=ProcessPriorityClass.BelowNormal;}catch{} }
-        static void Stop(Process child) {
+        internal static void Stop(Process child) {
             if (child==null) return;
             try { if (!child.HasExited){child.Kill();child.WaitForExit(1200);} } catch {}
         }

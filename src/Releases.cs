@@ -82,7 +82,7 @@ namespace TruckAssistant {
                 Action test = delegate() {
                     var process = Process.Start(new ProcessStartInfo(stage, "--test-demarrage") { UseShellExecute = false, CreateNoWindow = true });
                     try { if (!process.WaitForExit(20000) || process.ExitCode != 0) throw new ApiFailure("Test de démarrage échoué. Version actuelle conservée."); }
-                    finally { try { if (!process.HasExited) { process.Kill(); process.WaitForExit(); } } catch { } process.Dispose(); }
+                    finally { LocalEngine.Stop(process); process.Dispose(); }
                 };
                 await Task.Run(test);
                 // Checks again after the test, so the file swapped in still matches the signed
