@@ -493,7 +493,7 @@ internal sealed partial class Dashboard {
  private void SetPage(bool position) {
   placing = position; Find<StackPanel>("LookPage").Visibility = position ? Visibility.Collapsed : Visibility.Visible;
   Find<Grid>("PlacePage").Visibility = position ? Visibility.Visible : Visibility.Collapsed;
-  HighlightVoice(Button("EditLook"), !position); HighlightVoice(Button("EditPlace"), position);
+  Highlight(Button("EditLook"), !position); Highlight(Button("EditPlace"), position);
   if (position && mapPreview == null) { mapPreview = new HudCard(); Find<ContentControl>("MapSample").Content = mapPreview.View; }
   if (editingHud != null) DisplayHudSettings();
  }
@@ -640,11 +640,11 @@ internal sealed partial class Dashboard {
   var p = editingHud; ArrangeTiles(p);
   Button("HudToggle").Content = p.Enabled ? "✓   Activé" : "Désactivé"; Button("HudToggle").Foreground = p.Enabled ? Paint("#092B2B") : pale; Button("HudToggle").Background = p.Enabled ? lime : Paint("#30445A");
   for (int i=0;i<11;i++) {
-   if (i<6) HighlightVoice(Button("Anchor"+i), !p.Free && i==p.Anchor);
+   if (i<6) Highlight(Button("Anchor"+i), !p.Free && i==p.Anchor);
    Find<Ellipse>("Dot"+i).Fill = DotColor(i,p.Colors[i]);
    Button("Tint"+i).ToolTip = HudOptions.Names[i] + " · " + HudCard.ColorNames[p.Colors[i]] + " · Changer la couleur";
-   var field = Button("Field"+i);bool included=p.Includes(i);HighlightVoice(field,included);field.IsEnabled=!included||p.Count>1;field.ToolTip=!field.IsEnabled?"Garde au moins une information visible.":i==8?"Part parcourue depuis la première distance GPS reçue.":i==6?"Vitesse de consigne en km/h ou état inactif.":i==7?"Réel sous 101 km/h, Course à partir de 101 km/h.":null;
-   if (i<3) { HighlightVoice(Button("Light"+i),p.Light==i);HighlightVoice(Button("Layout"+i),p.Layout==i);HighlightVoice(Button("Theme"+i),p.Theme==i); }
+   var field = Button("Field"+i);bool included=p.Includes(i);Highlight(field,included);field.IsEnabled=!included||p.Count>1;field.ToolTip=!field.IsEnabled?"Garde au moins une information visible.":i==8?"Part parcourue depuis la première distance GPS reçue.":i==6?"Vitesse de consigne en km/h ou état inactif.":i==7?"Réel sous 101 km/h, Course à partir de 101 km/h.":null;
+   if (i<3) { Highlight(Button("Light"+i),p.Light==i);Highlight(Button("Layout"+i),p.Layout==i);Highlight(Button("Theme"+i),p.Theme==i); }
   }
   var preview = Find<ContentControl>("HudSample");preview.Width=Math.Min(766,p.Width);preview.Height=Math.Min(114,p.Height);
   Text("HudSizeLabel").Text = p.Size + " %"; Text("HudAlphaLabel").Text = p.Opacity + " %";

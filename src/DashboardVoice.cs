@@ -71,13 +71,13 @@ internal sealed partial class Dashboard {
  /// Any new pick stops the sample in progress and bumps audition so its completion is ignored.
  /// </summary>
  private void ChooseVoice(int id, int index) { audition++;voice.Stop();listenAfter=clock.Elapsed.TotalSeconds+.35;choice=id;windowsChoice=index;UpdateVoices(); }
- private void HighlightVoice(Button b,bool selected) { b.Foreground=selected?lime:pale;b.BorderBrush=selected?lime:Paint("#394D62");b.Background=Paint(selected?"#213537":"#202C3D"); }
+ private void Highlight(Button b,bool selected) { b.Foreground=selected?lime:pale;b.BorderBrush=selected?lime:Paint("#394D62");b.Background=Paint(selected?"#213537":"#202C3D"); }
  private void UpdateVoices() {
   // A neural choice is usable only once the pack is installed. A Windows choice needs at least one
   // French Windows voice.
   bool ready=voice.Pack.Ready,installing=voiceInstall!=null,usable=choice>=0?ready:voice.Available.Length>0;
-  HighlightVoice(Button("Jessica"),choice==0);HighlightVoice(Button("Pierre"),choice==1);
-  int i=0;foreach (object child in Find<WrapPanel>("WindowsList").Children) if (child is Button) HighlightVoice((Button)child,choice<0&&windowsChoice==i++);
+  Highlight(Button("Jessica"),choice==0);Highlight(Button("Pierre"),choice==1);
+  int i=0;foreach (object child in Find<WrapPanel>("WindowsList").Children) if (child is Button) Highlight((Button)child,choice<0&&windowsChoice==i++);
   Text("VoicePackState").Text=ready?"Deux voix prêtes à utiliser hors ligne":"Un seul pack pour les deux voix  ·  99 Mo";
   Button("VoiceInstall").Content=installing?"Installation…":ready?"Réparer le pack":"Installer les voix";Button("VoiceInstall").IsEnabled=!installing;
   Find<StackPanel>("VoiceChoices").IsEnabled=!installing;Button("VoiceCancel").Content=installing?"Interrompre":"Annuler";
