@@ -51,7 +51,7 @@ namespace TruckAssistant {
             // min(1.48, 0.94), so zoom is 0.94 and the width is about 857.
             double zoom = Math.Min(1.0, Math.Min((area.Width - 36) / 896, (area.Height - 65) / 706));
             var window = new Window { Title = "TruckAssistant 1.8.1  ·  Joueurs  ·  Copilote pour Euro Truck Simulator 2", Content = panel.View, Width = 896 * zoom + 16, Height = 706 * zoom + 39, MinWidth = 588, MinHeight = 430, Background = new SolidColorBrush(Color.FromRgb(12, 17, 25)), WindowStartupLocation = WindowStartupLocation.CenterScreen };
-            window.Closed += (param0, param1) => panel.Close();
+            window.Closed += delegate { panel.Close(); };
             // Start waits until the window is loaded. The release check is skipped in self-test.
             window.Loaded += delegate { panel.Start(); if (!probe) panel.CheckRelease(); };
             // In self-test the panel's GameInFront delegate is replaced so it always returns
@@ -72,7 +72,7 @@ namespace TruckAssistant {
             // With explicit shutdown, only the timer's Shutdown calls end Run, and they decide the
             // exit code.
             app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            window.ContentRendered += (param0, param1) => rendered = true;
+            window.ContentRendered += delegate { rendered = true; };
             check.Tick += delegate {
                 // The 14 s timeout is tested first, so a probe that never becomes ready exits with
                 // code 2.
