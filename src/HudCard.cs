@@ -7,6 +7,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
@@ -47,7 +48,7 @@ namespace TruckAssistant
         /// <summary>
         /// 0 means the default colour; a value c selects palette entry c-1.
         /// </summary>
-        public int[] Colors = new int[11];
+        public int[] Colors = new int[FieldCount];
         /// <summary>
         /// CruiseBit is field 6's bit, 64; AllFields is 2047.
         /// </summary>
@@ -129,7 +130,7 @@ namespace TruckAssistant
         /// Accepted only when the eleven values are distinct, which makes them a permutation of
         /// 0..10.
         /// </summary>
-        public void ReadOrder(string text) { int[] values = Numbers(text, FieldCount, FieldCount - 1); if (values != null && System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(values)) == FieldCount) Order = values; }
+        public void ReadOrder(string text) { int[] values = Numbers(text, FieldCount, FieldCount - 1); if (values != null && values.Distinct().Count() == FieldCount) Order = values; }
         /// <summary>
         /// The upper bound 8 comes from ColorNames, whose first entry is the default colour.
         /// </summary>
@@ -182,7 +183,7 @@ namespace TruckAssistant
         /// <summary>
         /// Cell borders indexed by field number and resolved from "Cell0".."Cell10".
         /// </summary>
-        private readonly Border[] cells = new Border[11];
+        private readonly Border[] cells = new Border[HudOptions.FieldCount];
         private HudOptions lastStyle;
         private bool day;
         /// <summary>
@@ -193,8 +194,8 @@ namespace TruckAssistant
         /// rendered and lastValue record, per field, whether a value has been painted since the
         /// last Compose and what it was.
         /// </summary>
-        private readonly bool[] rendered = new bool[11];
-        private readonly double[] lastValue = new double[11];
+        private readonly bool[] rendered = new bool[HudOptions.FieldCount];
+        private readonly double[] lastValue = new double[HudOptions.FieldCount];
         private bool lastWarning, lastHasFuel;
         private double lastPercent, lastGauge;
         private int lastOpacity = -1;
@@ -231,7 +232,7 @@ namespace TruckAssistant
             if (day == daylight && p.SameStyle(lastStyle)) return;
             // Cells are re-parented only when the order changes; the snapshot is taken before any
             // of the work below.
-            bool reorder = lastStyle == null || !System.Linq.Enumerable.SequenceEqual(lastStyle.Order, p.Order); lastStyle = p.Copy(); day = daylight;
+            bool reorder = lastStyle == null || !lastStyle.Order.SequenceEqual(p.Order); lastStyle = p.Copy(); day = daylight;
             // After a style change, Refresh repaints every field, because every field's Changed
             // check now returns true.
             Array.Clear(rendered, 0, rendered.Length);
@@ -246,7 +247,7 @@ namespace TruckAssistant
             foreach (TextBlock label in new[] { unit, rangeUnit, cruiseUnit, Get<TextBlock>("HudSpeedUnit") }) label.Foreground = Dim;
             // Clearing the cached Tag makes FormatUnits rebuild these labels so their units take
             // the new Dim colour.
-            TextBlock real = this.real, liters = litres, arrival = eta; real.Tag = liters.Tag = arrival.Tag = null;
+            real.Tag = litres.Tag = eta.Tag = null;
 
             int visible = 0;
             foreach (int field in p.Order)
