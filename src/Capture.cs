@@ -269,10 +269,10 @@ namespace TruckAssistant
                         // Hud.Fields, so the later line wins, and Save writes only
                         // hudVisibleFields.
                         if (int.TryParse(value, out number) && number >= 1 && number <= 63)
-                            Hud.Fields = number | 64;
+                            Hud.Fields = number | HudOptions.CruiseBit;
                         break;
                     case "hudVisibleFields":
-                        if (int.TryParse(value, out number) && number >= 1 && number <= 2047)
+                        if (int.TryParse(value, out number) && number >= 1 && number <= HudOptions.AllFields)
                             Hud.Fields = number;
                         break;
                     case "hudOrder":

@@ -585,7 +585,7 @@ internal sealed partial class Dashboard {
   Button("HudReset").Click += delegate { SetHudDraft(new HudOptions()); };
   // Toggles the five-second test. A second click ends it early.
   Button("HudPreview").Click += delegate { previewUntil = previewUntil > 0 ? 0 : clock.Elapsed.TotalSeconds+5; UpdateHud(); };
-  for (int i=0;i<11;i++) { SetupTile(i);
+  for (int i=0;i<HudOptions.FieldCount;i++) { SetupTile(i);
    int anchor=i;
    if (i<6) Button("Anchor"+i).Click += delegate { editingHud.Free=false;editingHud.Anchor=anchor;DisplayHudSettings(); };
    // XOR toggles the tile's field bit. A result of 0 is refused, so at least one field stays
@@ -639,7 +639,7 @@ internal sealed partial class Dashboard {
  private void DisplayHudSettings() {
   var p = editingHud; ArrangeTiles(p);
   Button("HudToggle").Content = p.Enabled ? "✓   Activé" : "Désactivé"; Button("HudToggle").Foreground = p.Enabled ? Paint("#092B2B") : pale; Button("HudToggle").Background = p.Enabled ? lime : Paint("#30445A");
-  for (int i=0;i<11;i++) {
+  for (int i=0;i<HudOptions.FieldCount;i++) {
    if (i<6) Highlight(Button("Anchor"+i), !p.Free && i==p.Anchor);
    Find<Ellipse>("Dot"+i).Fill = DotColor(i,p.Colors[i]);
    Button("Tint"+i).ToolTip = HudOptions.Names[i] + " · " + HudCard.ColorNames[p.Colors[i]] + " · Changer la couleur";
