@@ -48,7 +48,7 @@ namespace TruckAssistant {
   /// </summary>
   internal static string Hash(string path){
    using(var sha=System.Security.Cryptography.SHA256.Create())
-    using(var input=System.IO.File.OpenRead(path))
+    using(var input=File.OpenRead(path))
      return BitConverter.ToString(sha.ComputeHash(input)).Replace("-","").ToLowerInvariant();
   }
   // Atomic download: HTTPS only, size ceiling, SHA-256 before rename
@@ -77,14 +77,14 @@ namespace TruckAssistant {
       // Disposing the stream on cancellation makes a read that is blocked fail, so cancelling does
       // not wait for the network.
       using(cancel.Register(()=>input.Dispose())) using(var output=File.Open(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)) {
-      var buffer=new byte[131072]; long total0=0; long shown=-1; int read;
+      var buffer=new byte[131072]; long received=0; long shown=-1; int read;
       while((read=await input.ReadAsync(buffer,0,buffer.Length,cancel).ConfigureAwait(false))>0) {
        // The limit is checked before writing, so the temp file never grows past it.
-       total0+=read; if(total0>limit) throw new ApiFailure("Fichier trop volumineux. Installation arrêtée.");
+       received+=read; if(received>limit) throw new ApiFailure("Fichier trop volumineux. Installation arrêtée.");
        output.Write(buffer,0,read);
        // Reports only when the count of whole megabytes changes, which is about once every eight
        // 131072-byte reads.
-       if(total0/1000000!=shown){shown=total0/1000000; progress.Report(label+"  ·  "+shown+" Mo"+(total>0?" / "+(total/1000000)+" Mo":""));}
+       if(received/1000000!=shown){shown=received/1000000; progress.Report(label+"  ·  "+shown+" Mo"+(total>0?" / "+(total/1000000)+" Mo":""));}
       }}
      }
     }
@@ -121,7 +121,7 @@ namespace TruckAssistant {
     // must be lowercase SHA-256 hex. The returned hash strips the 7-character "sha256:" prefix,
     // and the first matching asset wins.
     if(Convert.ToString(asset["browser_download_url"])==url
-     && System.Text.RegularExpressions.Regex.IsMatch(digest,"^sha256:[0-9a-f]{64}$"))
+     && Regex.IsMatch(digest,"^sha256:[0-9a-f]{64}$"))
      return new[]{url,digest.Substring(7)};
    }
    throw new ApiFailure("Version Windows x64 introuvable ou non vérifiable pour "+project+".");
@@ -170,7 +170,7 @@ namespace TruckAssistant {
   public async Task Install(IProgress<string> progress,CancellationToken cancel) {
    // A value of 0 means the system chooses the protocols and is left unchanged; any other setting
    // gets TLS 1.2 added.
-   if((int)ServicePointManager.SecurityProtocol!=0) ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
+   if(ServicePointManager.SecurityProtocol!=0) ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
    Directory.CreateDirectory(Root);
    // Only one installer at a time can replace the ready marker, models and engines.
    using(var exclusive=File.Open(Path.Combine(Root,"install.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
