@@ -178,8 +178,8 @@ namespace TruckAssistant {
         }
 
         public virtual async Task<string> Ask(string context,object[] history,CancellationToken cancel){
-            string root; bool launching;
-            root=StartServer(cancel,out launching);
+            bool launching;
+            string root=StartServer(cancel,out launching);
             try {
                 return await Complete(root,launching,context,history,cancel).ConfigureAwait(false);
             } finally {
@@ -216,7 +216,7 @@ namespace TruckAssistant {
                             // surface as HttpRequestException and are ignored.
                             await Task.Delay(180,limit.Token).ConfigureAwait(false);
                         }
-                        var messages=new System.Collections.Generic.List<object>();
+                        var messages=new List<object>();
                         messages.Add(new {role="system",content=context});
                         // The system context always comes first, followed by the caller's history
                         // in order.
