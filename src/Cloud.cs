@@ -19,7 +19,7 @@ namespace TruckAssistant
         {
             // A protocol value of zero leaves the setting as it is; any other value is replaced by
             // TLS 1.2 alone.
-            if ((int)ServicePointManager.SecurityProtocol != 0)
+            if (ServicePointManager.SecurityProtocol != 0)
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         }
 
