@@ -237,10 +237,10 @@ internal sealed partial class Dashboard {
    string speech=answer.Replace("**","").Replace("#","").Replace("`","");if(speech.Length>450)speech=speech.Substring(0,447)+"…";
    // If an alert was spoken under 8 s ago and is still playing, the answer is not read over it.
    // Global questions are read after the alert ends; typed ones stay on screen.
-   bool state=voice.Busy&&clock.Elapsed.TotalSeconds-lastSpokenAlert<8;
-   if(!state)ReadAnswer(speech);
+   bool alertPlaying=voice.Busy&&clock.Elapsed.TotalSeconds-lastSpokenAlert<8;
+   if(!alertPlaying)ReadAnswer(speech);
    else if(global)AfterAlert(speech);
-   Notice(state?"Réponse à l’écran pendant l’alerte.":voice.Muted?"Volume à zéro. La réponse reste affichée.":Available?"F8 pour répondre à la voix  ·  Entrée pour envoyer":"Réponse locale  ·  Hors ligne");
+   Notice(alertPlaying?"Réponse à l’écran pendant l’alerte.":voice.Muted?"Volume à zéro. La réponse reste affichée.":Available?"F8 pour répondre à la voix  ·  Entrée pour envoyer":"Réponse locale  ·  Hors ligne");
   } catch(Exception error){ if(!token.IsCancellationRequested&&!closed){Notice(error is ApiFailure||error is IOException?error.Message:error is OperationCanceledException?"Délai dépassé. Réessaie dans un instant.":error is HttpRequestException?"Moteur local indisponible. Vérifie le pack IA.":"Impossible de traiter cette question. Vérifie l’entrée et la connexion.",true); if(global){Prompt.Clear();if(!voice.Busy)ReadAnswer("Je n’ai pas pu répondre, réessaie.");}} }
   finally {
    // Only the question that is still current clears activeQuestion, resumes the mic and refreshes
